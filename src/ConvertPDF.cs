@@ -288,12 +288,12 @@ namespace norteRex
 
 		#region allg Methoden
 		/// <summary>
-		/// A null or empty path becomes a lone backslash, because Right returns an empty string.
+		/// A null or empty path becomes a lone separator, because Right returns an empty string.
 		/// </summary>
 		private string AppendSlash(string sPath)
 		{
-			if (Strings.StrComp(Strings.Right(sPath, 1), @"\", CompareMethod.Text) != 0)
-				sPath = sPath + @"\";
+			if (Strings.StrComp(Strings.Right(sPath, 1), Conversions.ToString(Path.DirectorySeparatorChar), CompareMethod.Text) != 0)
+				sPath = sPath + Path.DirectorySeparatorChar;
 			return sPath;
 		}
 		private bool FileExists(string sFile)

@@ -271,7 +271,9 @@ namespace norteRex.DynaPDF
 					OnFontNotFound(UserData, (IntPtr)AddHandle(Font), IntPtr.Zero, Style, -1, 0);
 				}
 				PdfDictionary ColorSpaces = Resources?.Elements.GetDictionary("/ColorSpace");
-				foreach (string Key in OnReplaceICCProfile == null ? new string[0] : ColorSpaces?.Elements.Keys.ToArray() ?? new string[0])
+				if (OnReplaceICCProfile == null || ColorSpaces == null)
+					continue;
+				foreach (string Key in ColorSpaces.Elements.Keys.ToArray())
 				{
 					PdfArray Space = ColorSpaces.Elements.GetArray(Key);
 					if (Space == null || Space.Elements.GetName(0) != "/ICCBased")

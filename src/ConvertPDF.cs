@@ -95,6 +95,8 @@ namespace norteRex
 				}
 				catch (Exception e)
 				{
+					// Any exception returns false, also one from writing OutFile after the invoice was found.
+					HaveEInvoice = false;
 				}
 				// FreePDF runs on both the success and exception paths, so the instance can be
 				// reused.

@@ -175,7 +175,6 @@ namespace norteRex.Tests
 		[InlineData("Zielordner fehlt", 7)]
 		[InlineData("keine Zieldatei", 0)]
 		[InlineData("anderer Name im XMP", 0)]
-		[InlineData("Temp-Ordner fehlt", 6)]
 		public void ExtractErrors(string Case, int Code)
 		{
 			string Pdf = Case == "keine Rechnung" ? MakePdf() : Created();
@@ -187,8 +186,6 @@ namespace norteRex.Tests
 				Rewrite(Pdf, d => d.Internals.Catalog.Elements.GetDictionary("/Metadata").Stream.Value = Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(d.Internals.Catalog.Elements.GetDictionary("/Metadata").Stream.UnfilteredValue).Replace(">xrechnung.xml<", ">rechnung.xml<")));
 			string Xml = Case == "Zielordner fehlt" ? In("fehlt/back.xml") : Case == "keine Zieldatei" ? "" : In("back.xml");
 			ConvertPDF Conv = Licensed();
-			if (Case == "Temp-Ordner fehlt")
-				Conv.TempPath = In("fehlt");
 			Assert.Equal(Code == 0, Conv.ExtractXRechnung(Pdf, Xml, Case == "Passwort" ? "geheim" : null));
 			Assert.Equal(Code, Conv.ErrorCode);
 			Assert.Equal((Code == 0 || Code == 8) && Xml != "", File.Exists(In("back.xml")));

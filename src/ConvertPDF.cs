@@ -1,10 +1,8 @@
 using System;
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
-using System.Runtime.Versioning;
 using System.IO;
 using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
 using norteRex.DynaPDF;
 namespace norteRex
 {
@@ -93,7 +91,7 @@ namespace norteRex
 						}
 					}
 				}
-				catch (Exception e)
+				catch (Exception)
 				{
 					// Any exception returns false, also one from writing OutFile after the invoice was found.
 					HaveEInvoice = false;
@@ -304,7 +302,7 @@ namespace norteRex
 			{
 				FileExists = File.Exists(sFile);
 			}
-			catch (Exception e)
+			catch (Exception)
 			{
 			}
 
@@ -355,7 +353,7 @@ namespace norteRex
 					ReadFile = File.ReadAllText(sFile);
 				}
 			}
-			catch (Exception e)
+			catch (Exception)
 			{
 			}
 			return ReadFile;
@@ -367,7 +365,7 @@ namespace norteRex
 			{
 				FileSystem.FileCopy(sSource, sDest);
 			}
-			catch (Exception e)
+			catch (Exception)
 			{
 				CopyFile = false;
 			}
@@ -580,7 +578,7 @@ namespace norteRex
 
 				if (m_ErrorCode == 0)
 				{
-					string InFile, XmlFile, OutFile;
+					string XmlFile, OutFile;
 					{
 						var withBlock = new CConvToPDFA();
 						withBlock.iccPath = m_iccPath;
@@ -635,7 +633,7 @@ namespace norteRex
 
 		public bool ExtractXRechnung(string sPDFFile, string sXmlFile, string sPassword = null)
 		{
-			string TmpFile, s;
+			string TmpFile;
 			bool ExtractXRechnung = false;
 
 			m_ErrorCode = 0;

@@ -138,16 +138,16 @@ namespace norteRex
 			{
 				bool ConvertFile;
 				int ImportFileID;
-				int TmpValue;
+				int CheckOptions;
 
-				// This option mask is built in two steps. The extra bits are ORed in on line 136,
-				// before CheckConformance uses TmpValue.
-				TmpValue = (int)Conversions.ToInteger("&H50EF7F");
+				// This option mask is built in two steps. The extra bits are ORed in below,
+				// before CheckConformance uses CheckOptions.
+				CheckOptions = 0x50EF7F;
 				m_PDF.CreateNewPDF(null);
 				m_PDF.SetDocInfo(TDocumentInfo.diProducer, null);
 				m_PDF.SetDocInfo(TDocumentInfo.diAuthor, sAuthor);
 
-				TmpValue = TmpValue | (int)Conversions.ToInteger("&H800000") | (int)Conversions.ToInteger("&H02000000");
+				CheckOptions = CheckOptions | 0x800000 | 0x02000000;
 
 				m_PDF.SetImportFlags(unchecked((TImportFlags)0x9FFFFFFE));
 				m_PDF.SetImportFlags2(TImportFlags2.if2UseProxy);
@@ -179,7 +179,7 @@ namespace norteRex
 					{
 						// The return value selects which output intent profile to add. Any other
 						// value adds none.
-						switch (m_PDF.CheckConformance(Type, (TCheckOptions)TmpValue, IntPtr.Zero, new TOnFontNotFoundProc(FontNotFoundProc), new TOnReplaceICCProfile(ReplaceICCProfileProc)))
+						switch (m_PDF.CheckConformance(Type, (TCheckOptions)CheckOptions, IntPtr.Zero, new TOnFontNotFoundProc(FontNotFoundProc), new TOnReplaceICCProfile(ReplaceICCProfileProc)))
 						{
 							case 1:
 								m_PDF.AddOutputIntent(m_iccPath + "sRGB.icc");
@@ -195,7 +195,7 @@ namespace norteRex
 					else
 					{
 						// Without an iccPath, no ICC replacement callback is supplied.
-						m_PDF.CheckConformance(Type, (TCheckOptions)TmpValue, IntPtr.Zero, new TOnFontNotFoundProc(FontNotFoundProc), null);
+						m_PDF.CheckConformance(Type, (TCheckOptions)CheckOptions, IntPtr.Zero, new TOnFontNotFoundProc(FontNotFoundProc), null);
 					}
 					// If no document is open after the conformance check, the conversion is
 					// reported as failed.

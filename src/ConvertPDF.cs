@@ -580,8 +580,8 @@ namespace norteRex
 				{
 					string XmlFile, OutFile;
 					{
-						var withBlock = new CConvToPDFA();
-						withBlock.iccPath = m_iccPath;
+						var Converter = new CConvToPDFA();
+						Converter.iccPath = m_iccPath;
 
 
 						// A fixed name is used, so the attachment is always embedded as
@@ -593,7 +593,7 @@ namespace norteRex
 						// calls within the same 10 ms get the same file name.
 						OutFile = m_TempPath + "zugferd-" + Conversions.ToString(Conversions.ToLong(Conversions.ToString(DateAndTime.Timer * 100d))) + ".pdf";
 						m_ErrorCode = Err_Convert;
-						if (withBlock.ConvertFile(TConformanceType.ctFacturX_XRechnung, sInFile, XmlFile, OutFile, "alviDex - ZUGFeRD"))
+						if (Converter.ConvertFile(TConformanceType.ctFacturX_XRechnung, sInFile, XmlFile, OutFile, "alviDex - ZUGFeRD"))
 						{
 							if (Strings.Len(sOutFile) == 0)
 								sOutFile = sInFile;
@@ -649,13 +649,13 @@ namespace norteRex
 					m_ErrorCode = Err_BadFilePDF;
 				if (m_ErrorCode == 0)
 				{
-					var withBlock = new CConvToPDFA();
+					var Converter = new CConvToPDFA();
 
 					TmpFile = m_TempPath + "factur-" + Conversions.ToString(Conversions.ToLong(Conversions.ToString(DateAndTime.Timer * 100d))) + ".xml";
 					m_ErrorCode = Err_Extract;
 
 					// xrechnung.xml wird in TmpFile geschrieben
-					if (withBlock.HaveEInvoice(sPDFFile, TmpFile, sPassword))
+					if (Converter.HaveEInvoice(sPDFFile, TmpFile, sPassword))
 					{
 						// XRechnung xml File überprüfen
 						m_ErrorCode = Err_WarningXmlFormat;

@@ -298,7 +298,8 @@ namespace norteRex
 		}
 		private bool FileExists(string sFile)
 		{
-		bool FileExists = false;	try
+			bool FileExists = false;
+			try
 			{
 				FileExists = File.Exists(sFile);
 			}
@@ -313,7 +314,8 @@ namespace norteRex
 
 		private bool KillFile(string File)
 		{
-		bool KillFile = false;	try
+			bool KillFile = false;
+			try
 			{
 				FileSystem.Kill(File);
 				KillFile = true;
@@ -346,7 +348,8 @@ namespace norteRex
 
 		private string ReadFile(string sFile)
 		{
-		String ReadFile = "";	try
+			string ReadFile = "";
+			try
 			{
 				if (FileExists(sFile))
 				{
@@ -361,7 +364,8 @@ namespace norteRex
 
 		private bool CopyFile(string sSource, string sDest)
 		{
-		bool CopyFile = true;	try
+			bool CopyFile = true;
+			try
 			{
 				FileSystem.FileCopy(sSource, sDest);
 			}
@@ -660,7 +664,7 @@ namespace norteRex
 						// XRechnung xml File überprüfen
 						m_ErrorCode = Err_WarningXmlFormat;
 						string Invoice;
-                        	Invoice = Strings.Replace(Strings.Replace(ReadFile(TmpFile), "\r", "", 1, -1, CompareMethod.Binary), "\n", "", 1, -1, CompareMethod.Binary);
+						Invoice = Strings.Replace(Strings.Replace(ReadFile(TmpFile), "\r", "", 1, -1, CompareMethod.Binary), "\n", "", 1, -1, CompareMethod.Binary);
 						if (Strings.InStr(1, Invoice, "<rsm:CrossIndustryInvoice ", CompareMethod.Text) > 0 & Strings.InStr(1, Invoice, "ram:GuidelineSpecifiedDocumentContextParameter", CompareMethod.Text) > 0)
 						{
 							m_ErrorCode = 0; // OK

@@ -59,7 +59,7 @@ namespace norteRex
 					m_PDF.CreateNewPDF(null);
 					m_PDF.SetImportFlags((TImportFlags)0x00208000);
 					m_PDF.SetImportFlags2(TImportFlags2.if2UseProxy);
-					if ((int)m_PDF.OpenImportFile(InFileName, TPwdType.ptOpen, Password) >= 0)
+					if (m_PDF.OpenImportFile(InFileName, TPwdType.ptOpen, Password) >= 0)
 					{
 						m_PDF.ImportCatalogObjects();
 						if (m_PDF.GetPDFVersionEx(ref Info))
@@ -322,7 +322,7 @@ namespace norteRex
 			}
 			catch (Exception e)
 			{
-				m_ErrorText = e.Message.ToString();
+				m_ErrorText = e.Message;
 			}
 
 			return KillFile;
@@ -628,7 +628,7 @@ namespace norteRex
 				// -1 marks an unexpected exception. Its message becomes ErrorText, and the temp
 				// files are left behind.
 				m_ErrorCode = -1;
-				m_ErrorText = e.Message.ToString();
+				m_ErrorText = e.Message;
 			}
 
 
@@ -691,7 +691,7 @@ namespace norteRex
 			catch (Exception e)
 			{
 				m_ErrorCode = -1;
-				m_ErrorText = e.Message.ToString();
+				m_ErrorText = e.Message;
 			}
 
 			return ExtractXRechnung;

@@ -10,7 +10,7 @@ namespace norteRex
 	/// The class and interface GUIDs here must stay equal to ClassId, InterfaceId and EventsId
 	/// below, or COM registration and the constants disagree.
 	/// </summary>
-	[Guid("a734c683-2bf7-4b18-a11b-68523a332578"), ClassInterface(ClassInterfaceType.None), Microsoft.VisualBasic.ComClass("a734c683-2bf7-4b18-a11b-68523a332578", "a9d3290f-e11c-4231-9aa4-9bc9e64ef8c5", "73f4b48c-850e-4413-8fbf-c60d9bf9991b")]
+	[Guid("a734c683-2bf7-4b18-a11b-68523a332578"), ClassInterface(ClassInterfaceType.None), ComClass("a734c683-2bf7-4b18-a11b-68523a332578", "a9d3290f-e11c-4231-9aa4-9bc9e64ef8c5", "73f4b48c-850e-4413-8fbf-c60d9bf9991b")]
 	public class ConvertPDF : ConvertPDF._ConvertPDF
 	{
 		#region "COM GUIDs"
@@ -25,11 +25,11 @@ namespace norteRex
 		#region Klassen
 		internal class CConvToPDFA
 		{
-			private norteRex.DynaPDF.CPDF m_PDF;
+			private CPDF m_PDF;
 			private string m_iccPath;
 			public CConvToPDFA()
 			{
-				m_PDF = new norteRex.DynaPDF.CPDF();
+				m_PDF = new CPDF();
 				object LicKey = "YOUR-DYNAPDF-LICENSE-KEY";
 				m_PDF.SetLicenseKey(Conversions.ToString(LicKey));
 			}
@@ -39,7 +39,7 @@ namespace norteRex
 				get { return m_iccPath; }
 				set { m_iccPath = value; }
 			}
-			public norteRex.DynaPDF.CPDF GetPDFInstance()
+			public CPDF GetPDFInstance()
 			{
 				return m_PDF;
 			}
@@ -271,7 +271,7 @@ namespace norteRex
 		public ConvertPDF()
 		{
 			// GetTempPath already ends with a separator, so nothing needs to be appended here.
-			m_TempPath = System.IO.Path.GetTempPath();
+			m_TempPath = Path.GetTempPath();
 		}
 		#endregion
 
